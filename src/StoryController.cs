@@ -1,0 +1,447 @@
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+using System.Text.RegularExpressions;
+using TMPro;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using UnityEngine.Video;
+
+public class StoryController : MonoBehaviour
+{
+    private static int storyPartNum = 0;
+    private static int storyChapterNum = 1;
+    private static int arg = 1;
+    private static string storytxt = "";
+    private static string readText = "";
+    private static bool isStoryReading = false;
+    private static bool isMovieWatching = false;
+    private static bool isTextReading=false;
+    private static int chapterNum = 1;
+    public int imgID;
+    public int movID;
+    public string pngPath = "";
+    public string movPath = "";
+    public static string imgLink = "";
+    public static string movLink = "";
+    public string songId;
+    List<string> storyData = new List<string>();
+    List<string> storyList = new List<string>() ;
+    private List<Chart> _charts;
+    public TextMeshProUGUI text;
+    public Image backGround;
+    private Sprite _backgroundSprite;
+    [SerializeField]
+    VideoPlayer videoPlayer;
+    [SerializeField]
+    CanvasGroup a;
+    [SerializeField]
+    CanvasGroup characterNameA;
+    [SerializeField]
+    TextMeshProUGUI characterName;
+    [SerializeField]
+    CanvasGroup movieAlpha;
+    [SerializeField]
+    TextMeshProUGUI tPart;
+    [SerializeField]
+    CanvasGroup dArrow;
+    [SerializeField]
+    CanvasGroup uArrow;
+    [SerializeField]
+    CanvasGroup buttons;
+    [SerializeField]
+    CanvasGroup bHistory;
+    [SerializeField]
+    CanvasGroup historyPanel;
+    [SerializeField]
+    TextMeshProUGUI storyHistoryText;   
+    // Start is called before the first frame update
+    void Start()
+    {
+        pngPath = string.Format("{0}/Data/Story/chapter/{1}/maps/{2}.png", Application.dataPath, storyChapterNum, storyChapterNum);
+        backGround.sprite = ReadTexture(pngPath);
+        videoPlayer = gameObject.GetComponent<VideoPlayer>();
+        if(GameData.player_name == "")
+        {
+            GameData.token = "YOUR_API_TOKEN";
+            GameData.player_name = "developer";
+        }
+        //listにファイル一覧を追加
+        string[] dirs = Directory.GetDirectories(Application.dataPath + "/Data/Story/chapter");
+        chapterNum = dirs.Length;
+        foreach (string dir in dirs)
+        {
+            Debug.Log(dir);
+            //ディレクトリが見つかったら、さらにそのサブディレクトリを検索します。
+            string baseDirectory = dir;
+
+            Debug.Log(Directory.GetFiles(baseDirectory).Length);
+            //GetFiles()でサブディレクトリ内のすべてのファイルを取得します。
+            foreach (string fileName in Directory.GetFiles(baseDirectory))
+            {
+                string relativePath = Path.GetRelativePath(dir, fileName);
+                storyList.Add(dir+relativePath);
+            }
+        }
+        Debug.Log(storyList.Count);
+        foreach (string aaaa in storyList)
+        {
+            Debug.Log(aaaa);
+        }
+    }
+
+    // Update is called once per frame
+    void Update()
+    {
+        if(isStoryReading && !isMovieWatching)
+        {
+            if (Input.GetKeyDown(KeyCode.DownArrow) || storyPartNum == 0)
+            {
+                StoryProceed();
+            }
+        }
+
+        if (isStoryReading == true)
+        {
+            return;
+        }
+        readText = "";
+        if (Input.GetKeyDown(KeyCode.Return))
+        {
+            OnClick(arg.ToString());
+        }
+        if (Input.GetKeyDown(KeyCode.UpArrow))
+        {
+            IncreaseStoryChapter(true);
+        } else if (Input.GetKeyDown(KeyCode.DownArrow))
+        {
+            IncreaseStoryChapter(false);
+        }
+        else if (Input.GetKeyDown(KeyCode.LeftArrow))
+        {
+            IncreaseStoryPart(false);
+        } else if (Input.GetKeyDown(KeyCode.RightArrow))
+        {
+            IncreaseStoryPart(true);
+        }
+    }
+
+    private void StoryProceed()
+    {
+        movieAlpha.alpha = 0f;
+        if (storyData[storyPartNum].Contains("<img>"))
+        {
+            characterNameA.alpha = 0f;
+            a.alpha = 0f;
+            imgID = int.Parse(storyData[storyPartNum].Replace("<img>", ""));
+            pngPath = string.Format("{0}/Data/Story/chapter/{1}/image/{2}.png", Application.dataPath, storyChapterNum, imgID);
+            backGround.sprite = ReadTexture(pngPath);
+        }else if (storyData[storyPartNum].Contains("<mov>"))
+        {
+            a.alpha = 0f;
+            characterNameA.alpha = 0f;
+            movieAlpha.alpha = 1f;
+            isMovieWatching = true;
+            movID = int.Parse(storyData[storyPartNum].Replace("<mov>", ""));
+            videoPlayer.source = VideoSource.Url;
+            //動画の読み込みを絶対パスに変更する処理
+            videoPlayer.url = string.Format("{0}/Data/Story/chapter/{1}/movie/{2}.mp4", Application.dataPath, storyChapterNum, movID);
+            videoPlayer.Play();
+            //動画が終わったかどうか
+            videoPlayer.loopPointReached += FinishPlayingVideo;
+        }else if (storyData[storyPartNum].Contains("<branch>"))
+        {
+        }else if (storyData[storyPartNum].Contains("<boss>"))
+        {
+            songId = storyData[storyPartNum].Replace("<boss>", "");
+            foreach (var c in GameData.charts)
+            {
+                if (c.songID == songId) {
+                    GameData.chart = c;
+                    break;
+                }
+            }
+            GameData.difficulty = "HARD";
+            SceneManager.LoadScene("GameScene3D");
+        }else if (storyData[storyPartNum].Contains("<say>"))
+        {
+            characterNameA.alpha = 0.9f;
+            var pattern = "<say>([^<]+)</say>([^<]+)";
+            foreach (Match match in Regex.Matches(storyData[storyPartNum], pattern))
+            {
+                var characterStr = match.Groups[1].Value;
+                var textStr = match.Groups[2].Value;
+                characterName.text = characterStr;
+                StartCoroutine(CreateScript(textStr));
+                readText += textStr;
+            }
+        } else if(storyData[storyPartNum].Contains("<end>"))
+        {
+            readText = "";
+            characterNameA.alpha = 0f;
+            characterName.text = "";
+            text.text = "";
+            isStoryReading = false;
+            a.alpha = 0f;
+            buttons.alpha = 1f;
+            bHistory.alpha = 0f;
+            pngPath = string.Format("{0}/Data/Story/chapter/{1}/maps/{2}.png", Application.dataPath, storyChapterNum, storyChapterNum);
+            backGround.sprite = ReadTexture(pngPath);
+        } else if(storyData[storyPartNum] == "")
+        {
+            characterNameA.alpha = 0f;
+            characterName.text = "";
+        }
+        else
+        {
+            //StoryProceed中にStoryProceedが呼ばれた場合
+            if (!isTextReading) {
+                readText += storyData[storyPartNum];
+                characterName.text = "";
+                a.alpha = 0.9f;
+
+                StartCoroutine(CreateScript(storyData[storyPartNum]));
+                Debug.Log(storyData[storyPartNum]);
+            }
+            else
+            {
+                isTextReading = false;
+            }
+        }
+
+        storyPartNum++;
+    }
+    public void LoadScene(string scene)
+    {
+        SceneManager.LoadScene(scene);
+    }
+    public void DisplayHistory()
+    {
+        Debug.Log("historyボタンが押された");
+        historyPanel.alpha = 0.9f;
+        storyHistoryText.text = readText;
+    }
+    public void IncreaseStoryPart(bool increase)
+    {
+        if (increase)
+        {
+            if (arg < 3)
+            {
+                arg++;
+            }
+        }
+        else
+        {
+            if (arg > 1)
+            {
+                arg--;
+            }
+        }
+        tPart.text = arg.ToString();
+    }
+    public void IncreaseStoryChapter(bool increase)
+    {
+        if (increase)
+        {
+            if (storyChapterNum < chapterNum)
+            {
+                storyChapterNum++;
+            }
+        }
+        else
+        {
+            if (storyChapterNum > 1)
+            {
+                storyChapterNum--;
+            }
+        }
+        if (storyChapterNum == chapterNum)
+        {
+            uArrow.alpha = 0f;
+        }
+        else
+        {
+            uArrow.alpha = 1f;
+        }
+        if (storyChapterNum == 1)
+        {
+            dArrow.alpha = 0f;
+        }
+        else
+        {
+            dArrow.alpha = 1f;
+        }
+        pngPath = string.Format("{0}/Data/Story/chapter/{1}/maps/{2}.png", Application.dataPath, storyChapterNum, storyChapterNum);
+        backGround.sprite = ReadTexture(pngPath);
+    }
+    public void OnClick(string args)
+    {
+        args = storyChapterNum.ToString() + args;
+        Debug.Log(args);
+        if(!SaveDataManager.saveData.storyUnlocked.Contains(args))
+        {
+            Debug.Log(args + " is Locked!!");
+            Debug.Log(storyList[SaveDataManager.saveData.storyUnlocked.IndexOf(args)+1]);
+        }else {
+            buttons.alpha = 0f;
+            a.alpha = 0.9f;
+            bHistory.alpha = 1f;
+            isStoryReading = true;
+            SaveDataManager.Load(GameData.player_name);
+            if (!SaveDataManager.saveData.storyRead.Contains(args)) {
+                SaveDataManager.saveData.storyRead.Add(args);
+            }
+            Debug.Log(SaveDataManager.saveData.storyUnlocked.IndexOf(args));
+            if (!SaveDataManager.saveData.storyUnlocked.Contains(storyList[SaveDataManager.saveData.storyUnlocked.IndexOf(args) + 1]))
+            {
+                SaveDataManager.saveData.storyUnlocked.Add(storyList[SaveDataManager.saveData.storyUnlocked.IndexOf(args) + 1]);
+                for(int j = 0; j < SaveDataManager.saveData.storyUnlocked.Count; j++)
+                {
+                    Debug.Log(SaveDataManager.saveData.storyUnlocked[j]);
+                }
+            }
+            SaveDataManager.Save(GameData.player_name);
+            Debug.Log(args + " is clicked!!");
+            char storyChapter = args[0];
+            char storySection = args[1];
+            LoadText(storyChapter, storySection);
+            StoryProceed();
+        }
+    }
+
+    private void LoadText(char storyChapter, char storySection)
+    {
+        Debug.Log("boke");
+        try
+        {
+            using (StreamReader streamReader = new StreamReader(string.Format("Assets/Data/Story/chapter/{0}/{1}", storyChapter, storySection), Encoding.GetEncoding("UTF-8")))
+            {
+                while (streamReader.EndOfStream == false)
+                {
+                    string sr = streamReader.ReadLine();
+                    Debug.Log(sr);
+                    if (sr.Contains("//"))
+                    {
+                        continue;
+                    }
+                    else
+                    {
+                        if (sr.Contains("<") && storytxt != "")
+                        {
+                            storyData.Add(sr);
+                            storytxt = "";
+                        }
+                        if (sr.Contains("<end>"))
+                        {
+                            storyData.Add(sr);
+                            break;
+                        }
+                        else if (sr.Contains("<img>"))
+                        {
+                            storyData.Add(sr);
+                        }
+                        else if (sr.Contains("<mov>"))
+                        {
+                            storyData.Add(sr);
+                        }
+                        else if (sr.Contains("<branch>"))
+                        {
+                            storyData.Add(sr);
+                        }
+                        else if (sr.Contains("<boss>"))
+                        {
+                            storyData.Add(sr);
+                        }
+                        else if (sr.Contains("<say>"))
+                        {
+                            storyData.Add(sr);
+                        }
+                        else if (string.IsNullOrWhiteSpace(sr))
+                        {
+                            Debug.Log("hogehoge");
+                            storyData.Add(storytxt);
+                            storytxt = "";
+                        }
+                        else
+                        {
+                            sr += "\n";
+                            storytxt += sr;
+                        }
+                    } 
+                }
+            }
+        }
+        catch (System.Exception e)
+        {
+            //ファイルを開くのに失敗したとき
+            System.Console.WriteLine(e.Message);
+        }
+    }
+
+    public void FinishPlayingVideo(VideoPlayer vp)
+    {
+        videoPlayer.Stop();
+        isMovieWatching = false;
+    }
+
+    private Sprite ReadTexture(string path)
+    {
+        FileStream fileStream = new FileStream(path, FileMode.Open, FileAccess.Read);
+        BinaryReader binaryReader = new BinaryReader(fileStream);
+        
+        byte[] bytes = binaryReader.ReadBytes((int)binaryReader.BaseStream.Length);
+        binaryReader.Close();
+
+        int pos = 16;
+        int width = 0;
+        for (int i = 0; i < 4; i++)
+        {
+            width = width * 256 + bytes[pos++];
+        }
+        int height = 0;
+        for (int i = 0; i < 4; i++)
+        {
+            height = height * 256 + bytes[pos++];
+        }
+
+        Texture2D texture2D = new Texture2D(width, height);
+        texture2D.LoadImage(bytes);
+        return Sprite.Create(texture2D, new Rect(0, 0, texture2D.width, texture2D.height), Vector2.zero);
+
+    }
+
+    /// <summary>
+    /// ビジュアルノベルっぽく1文字ずつ出すためのもの
+    /// </summary>
+    /// <param name="x">表示する文字列</param>
+    /// <returns></returns>
+    IEnumerator CreateScript(string x)
+    {
+        isTextReading = true;
+        string output = "";
+        //xの値を1文字ずつoutputに代入して、outputをUIに映す
+        foreach (char i in x)
+        {
+            if (!isTextReading)
+            {
+                output = x;
+                text.text = output;
+                break;
+            }
+            else
+            {
+                output += i;
+                text.text = output;
+                if ("" != i + "")
+                {
+                    yield return new WaitForSeconds(0.05f);
+                }
+            }
+        }
+        isTextReading = false;
+        yield return null;
+    }
+
+}
