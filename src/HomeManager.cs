@@ -209,28 +209,28 @@ public class HomeManager : MonoBehaviour
             case "offset-up":
                 if (float.Parse(TMjudgeTiming.text) < 5f)
                 {
-                    TMjudgeTiming.text = (float.Parse(TMjudgeTiming.text) + 0.01f).ToString();
+                    TMjudgeTiming.text = (float.Parse(TMjudgeTiming.text) + 0.01f).ToString("G7");
                 }
                 break;
 
             case "offset-down":
                 if (float.Parse(TMjudgeTiming.text) > -5f)
                 {
-                    TMjudgeTiming.text = (float.Parse(TMjudgeTiming.text) - 0.01f).ToString();
+                    TMjudgeTiming.text = (float.Parse(TMjudgeTiming.text) - 0.01f).ToString("G7");
                 }
                 break;
 
             case "speed-up":
                 if (float.Parse(TMSpeed.text) < 2f)
                 {
-                    TMSpeed.text = (float.Parse(TMSpeed.text) + 0.1f).ToString();
+                    TMSpeed.text = (float.Parse(TMSpeed.text) + 0.1f).ToString("G7");
                 }
                 break;
 
             case "speed-down":
                 if (float.Parse(TMSpeed.text) > 0.5f)
                 {
-                    TMSpeed.text = (float.Parse(TMSpeed.text) - 0.1f).ToString();
+                    TMSpeed.text = (float.Parse(TMSpeed.text) - 0.1f).ToString("G7");
                 }
                 break;
 

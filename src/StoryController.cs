@@ -1,6 +1,7 @@
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using TMPro;
@@ -68,8 +69,10 @@ public class StoryController : MonoBehaviour
             GameData.token = "YOUR_API_TOKEN";
             GameData.player_name = "developer";
         }
+        //ボス戦で使う譜面（Songsの.chartごと）
+        GameData.charts = Directory.GetFiles(Application.dataPath + "/Data/Songs", "*.chart").Select(f => new Chart { songID = Path.GetFileNameWithoutExtension(f) }).ToList();
         //listにファイル一覧を追加
-        string[] dirs = Directory.GetDirectories(Application.dataPath + "/Data/Story/chapter");
+        string[] dirs = Directory.GetDirectories(Application.dataPath + "/Data/Story/chapter").Order(System.StringComparer.Ordinal).ToArray();
         chapterNum = dirs.Length;
         foreach (string dir in dirs)
         {
@@ -79,10 +82,10 @@ public class StoryController : MonoBehaviour
 
             Debug.Log(Directory.GetFiles(baseDirectory).Length);
             //GetFiles()でサブディレクトリ内のすべてのファイルを取得します。
-            foreach (string fileName in Directory.GetFiles(baseDirectory))
+            foreach (string fileName in Directory.GetFiles(baseDirectory).Order(System.StringComparer.Ordinal))
             {
                 string relativePath = Path.GetRelativePath(dir, fileName);
-                storyList.Add(dir+relativePath);
+                storyList.Add(Path.GetFileName(dir)+relativePath);
             }
         }
         Debug.Log(storyList.Count);
@@ -294,7 +297,8 @@ public class StoryController : MonoBehaviour
                 SaveDataManager.saveData.storyRead.Add(args);
             }
             Debug.Log(SaveDataManager.saveData.storyUnlocked.IndexOf(args));
-            if (!SaveDataManager.saveData.storyUnlocked.Contains(storyList[SaveDataManager.saveData.storyUnlocked.IndexOf(args) + 1]))
+            if (SaveDataManager.saveData.storyUnlocked.IndexOf(args) + 1 < storyList.Count
+                && !SaveDataManager.saveData.storyUnlocked.Contains(storyList[SaveDataManager.saveData.storyUnlocked.IndexOf(args) + 1]))
             {
                 SaveDataManager.saveData.storyUnlocked.Add(storyList[SaveDataManager.saveData.storyUnlocked.IndexOf(args) + 1]);
                 for(int j = 0; j < SaveDataManager.saveData.storyUnlocked.Count; j++)
@@ -330,7 +334,7 @@ public class StoryController : MonoBehaviour
                     {
                         if (sr.Contains("<") && storytxt != "")
                         {
-                            storyData.Add(sr);
+                            storyData.Add(storytxt);
                             storytxt = "";
                         }
                         if (sr.Contains("<end>"))

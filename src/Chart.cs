@@ -1,0 +1,5 @@
+//譜面（曲IDで曲と結びつく）
+public class Chart
+{
+    public string songID;
+}
