@@ -46,7 +46,7 @@ public static class SaveDataManager
     public static PlayerData playerData = new PlayerData();
     public static SaveData saveData = new SaveData();
 
-    static readonly JsonSerializerOptions options = new JsonSerializerOptions { IncludeFields = true, WriteIndented = true };
+    static readonly JsonSerializerOptions options = new JsonSerializerOptions { IncludeFields = true, WriteIndented = true, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
     static string SaveDir()
     {

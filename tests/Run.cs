@@ -76,7 +76,7 @@ public sealed class Portal : IDisposable
 
     public Portal() : this("") { }
 
-    public Portal(string args)
+    internal Portal(string args)
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
@@ -131,4 +131,7 @@ static class Game
 
     /// <summary>What the player printed after the last line that contains the mark.</summary>
     public static string After(this string output, string mark) => output.Substring(output.LastIndexOf(mark));
+
+    /// <summary>What the player printed after the first line that contains the mark.</summary>
+    public static string From(this string output, string mark) => output.Substring(output.IndexOf(mark));
 }
