@@ -116,10 +116,7 @@ namespace UnityEngine
         public static Vector2 zero => new Vector2(0, 0);
     }
 
-    public struct Vector3
-    {
-        public float x, y, z;
-    }
+    public struct Vector3 { }
 
     public struct Rect
     {
