@@ -45,7 +45,7 @@ namespace UnityEngine
 
         internal static void Later(Action action) => nextFrame.Add(action);
 
-        internal static Coroutine Start(MonoBehaviour owner, IEnumerator routine)
+        internal static Coroutine Start(IEnumerator routine)
         {
             var coroutine = new Coroutine(routine);
             Guard(coroutine.Step);
@@ -129,7 +129,7 @@ namespace UnityEngine
 
         internal void Step()
         {
-            if (done || time() < resumeAt) return;
+            if (done || Engine.time < resumeAt) return;
             if (waitingFor is Coroutine inner && !inner.done) return;
             if (waitingFor is AsyncOperation operation && !operation.isDone) return;
             try
@@ -142,9 +142,7 @@ namespace UnityEngine
                 throw;
             }
             waitingFor = routine.Current;
-            if (waitingFor is WaitForSeconds wait) resumeAt = time() + wait.seconds;
+            if (waitingFor is WaitForSeconds wait) resumeAt = Engine.time + wait.seconds;
         }
-
-        static float time() => Engine.time;
     }
 }

@@ -75,7 +75,7 @@ namespace UnityEngine
 
     public class MonoBehaviour : Component
     {
-        public Coroutine StartCoroutine(IEnumerator routine) => Engine.Start(this, routine);
+        public Coroutine StartCoroutine(IEnumerator routine) => Engine.Start(routine);
 
         public Coroutine StartCoroutine(string methodName)
             => Engine.Guard(() => GetType().GetMethod(methodName, System.Reflection.BindingFlags.Instance
