@@ -397,6 +397,14 @@ public class HomeManager : MonoBehaviour
             mainUI.SetActive(true);
             yield return StartCoroutine(Check_Songs_and_News());
         }
+        else
+        {//オフラインモードでプレイしていたとき
+            sign_inPanel.SetActive(false);
+            mainUI.SetActive(true);
+            bStory.interactable = false;
+            bPlayersChart.interactable = false;
+            signOutButton.transform.Find("text").GetComponent<TMP_Text>().text = "Sign in";
+        }
         StartCoroutine("FadeToWhite");
     }
     IEnumerator Login(string player_name, string password)
@@ -523,6 +531,8 @@ public class HomeManager : MonoBehaviour
                             DownloadProgress.text = System.Math.Round(progress / complete * 100, 1, MidpointRounding.AwayFromZero).ToString() + "%";
                             yield return null;
                         }
+                        if (SongDownloadFailed(www, songsDir, song.id))
+                            yield break;
                         finished_progress += 1;
                         progress = finished_progress;
                     }
@@ -539,6 +549,8 @@ public class HomeManager : MonoBehaviour
                             DownloadProgress.text = System.Math.Round(progress / complete * 100, 1, MidpointRounding.AwayFromZero).ToString() + "%";
                             yield return null;
                         }
+                        if (SongDownloadFailed(www, songsDir, song.id))
+                            yield break;
                         finished_progress += 100;
                         progress = finished_progress;
                     }
@@ -555,6 +567,8 @@ public class HomeManager : MonoBehaviour
                             DownloadProgress.text = System.Math.Round(progress / complete * 100, 1, MidpointRounding.AwayFromZero).ToString() + "%";
                             yield return null;
                         }
+                        if (SongDownloadFailed(www, songsDir, song.id))
+                            yield break;
                         finished_progress += 10;
                         progress = finished_progress;
                         Debug.Log("新曲のダウンロードが完了");
@@ -646,6 +660,13 @@ public class HomeManager : MonoBehaviour
                         Debug.Log(storyData.id + "をダウンロード中");
                         while (!www.isDone)
                             yield return null;
+                        if (www.result == UnityWebRequest.Result.ConnectionError || www.result == UnityWebRequest.Result.ProtocolError)
+                        {//次回の確認でまた取得する
+                            Debug.Log(www.error);
+                            showDialog(www.error);
+                            File.Delete(zipPath);
+                            yield break;
+                        }
                         using (ZipArchive archive = ZipFile.OpenRead(zipPath))
                         {
                             foreach (ZipArchiveEntry entry in archive.Entries)
@@ -681,6 +702,22 @@ public class HomeManager : MonoBehaviour
 
         SaveDataManager.saveData.last_check_date = System.DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss");
         SaveDataManager.Save(GameData.player_name);
+    }
+
+    //曲のダウンロードに失敗したとき、その曲のファイルを消す（次回の確認でまた取得する）
+    bool SongDownloadFailed(UnityWebRequest www, string songsDir, string id)
+    {
+        if (www.result != UnityWebRequest.Result.ConnectionError && www.result != UnityWebRequest.Result.ProtocolError)
+        {
+            return false;
+        }
+        Debug.Log(www.error);
+        showDialog(www.error);
+        File.Delete(songsDir + id + ".chart");
+        File.Delete(songsDir + id + ".mp3");
+        File.Delete(songsDir + id + ".png");
+        songDownloadPanel.SetActive(false);
+        return true;
     }
 
     IEnumerator SignUp(string player_name, string email, string password)

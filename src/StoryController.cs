@@ -12,14 +12,14 @@ using UnityEngine.Video;
 
 public class StoryController : MonoBehaviour
 {
-    private static int storyPartNum = 0;
+    private int storyPartNum = 0;
     private static int storyChapterNum = 1;
     private static int arg = 1;
     private static string storytxt = "";
     private static string readText = "";
-    private static bool isStoryReading = false;
+    private bool isStoryReading = false;
     private static bool isMovieWatching = false;
-    private static bool isTextReading=false;
+    private bool isTextReading=false;
     private static int chapterNum = 1;
     public int imgID;
     public int movID;
@@ -103,6 +103,7 @@ public class StoryController : MonoBehaviour
             if (Input.GetKeyDown(KeyCode.DownArrow) || storyPartNum == 0)
             {
                 StoryProceed();
+                return;
             }
         }
 
@@ -153,6 +154,7 @@ public class StoryController : MonoBehaviour
             videoPlayer.url = string.Format("{0}/Data/Story/chapter/{1}/movie/{2}.mp4", Application.dataPath, storyChapterNum, movID);
             videoPlayer.Play();
             //動画が終わったかどうか
+            videoPlayer.loopPointReached -= FinishPlayingVideo;
             videoPlayer.loopPointReached += FinishPlayingVideo;
         }else if (storyData[storyPartNum].Contains("<branch>"))
         {
@@ -211,6 +213,7 @@ public class StoryController : MonoBehaviour
             else
             {
                 isTextReading = false;
+                return;
             }
         }
 
@@ -297,10 +300,10 @@ public class StoryController : MonoBehaviour
                 SaveDataManager.saveData.storyRead.Add(args);
             }
             Debug.Log(SaveDataManager.saveData.storyUnlocked.IndexOf(args));
-            if (SaveDataManager.saveData.storyUnlocked.IndexOf(args) + 1 < storyList.Count
-                && !SaveDataManager.saveData.storyUnlocked.Contains(storyList[SaveDataManager.saveData.storyUnlocked.IndexOf(args) + 1]))
+            if (storyList.IndexOf(args) + 1 < storyList.Count
+                && !SaveDataManager.saveData.storyUnlocked.Contains(storyList[storyList.IndexOf(args) + 1]))
             {
-                SaveDataManager.saveData.storyUnlocked.Add(storyList[SaveDataManager.saveData.storyUnlocked.IndexOf(args) + 1]);
+                SaveDataManager.saveData.storyUnlocked.Add(storyList[storyList.IndexOf(args) + 1]);
                 for(int j = 0; j < SaveDataManager.saveData.storyUnlocked.Count; j++)
                 {
                     Debug.Log(SaveDataManager.saveData.storyUnlocked[j]);
@@ -320,7 +323,7 @@ public class StoryController : MonoBehaviour
         Debug.Log("boke");
         try
         {
-            using (StreamReader streamReader = new StreamReader(string.Format("Assets/Data/Story/chapter/{0}/{1}", storyChapter, storySection), Encoding.GetEncoding("UTF-8")))
+            using (StreamReader streamReader = new StreamReader(string.Format("{0}/Data/Story/chapter/{1}/{2}", Application.dataPath, storyChapter, storySection), Encoding.GetEncoding("UTF-8")))
             {
                 while (streamReader.EndOfStream == false)
                 {
@@ -379,8 +382,9 @@ public class StoryController : MonoBehaviour
         }
         catch (System.Exception e)
         {
-            //ファイルを開くのに失敗したとき
-            System.Console.WriteLine(e.Message);
+            //ファイルを開くのに失敗したとき（マップに戻る）
+            Debug.Log(e.Message);
+            storyData.Add("<end>");
         }
     }
 

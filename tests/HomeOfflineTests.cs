@@ -15,7 +15,7 @@ public class HomeOfflineTests
     {
         string dir = Game.Folder();
         Saves(dir);
-        string output = Game.Play(dir, null, "OnClick settings");
+        string output = Game.Play(dir, null, "OnClick settings", "OnClick reload");
         Assert.Contains("sign_inPanel: hidden", output);
         Assert.Contains("mainUI: shown", output);
         Assert.Contains("bStory: shown, not interactable", output);
@@ -23,6 +23,11 @@ public class HomeOfflineTests
         Assert.Contains("DialogPanel/Text: shown, \"オフラインモードでプレイします。", output);
         Assert.Contains("signOutButton/text: shown, \"Sign in\"", output);
         Assert.Contains("TMSpeed: shown, \"1.9\"", output);
+        output = output.After("== scene loaded: HomeScene");
+        Assert.Contains("sign_inPanel: hidden", output);
+        Assert.Contains("mainUI: shown", output);
+        Assert.Contains("bStory: shown, not interactable", output);
+        Assert.Contains("signOutButton/text: shown, \"Sign in\"", output);
     }
 
     [Fact]

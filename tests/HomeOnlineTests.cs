@@ -23,15 +23,24 @@ public class HomeOnlineTests : IClassFixture<Portal>
     }
 
     [Fact]
-    public void NewContentIsDownloadedOnce()
+    public void NewContentIsDownloadedOnceAndAgainAfterAFailedDownload()
     {
         portal.Account("erin", "pw_erin");
         string dir = Game.Folder();
-        string output = Game.Play(dir, portal.Url, Game.SignIn("erin", "pw_erin"));
+        string mp3 = Path.Combine(AppContext.BaseDirectory, "Content/songs/1.mp3");
+        File.Move(mp3, mp3 + ".away");
+        string output;
+        try { output = Game.Play(dir, portal.Url, Game.SignIn("erin", "pw_erin")); }
+        finally { File.Move(mp3 + ".away", mp3); }
+        Assert.Contains("DialogPanel/Text: shown, \"HTTP/1.1 404 Not Found\"", output);
+        Assert.Contains("Songs/0.mp3を読み込み", output);
+        Assert.False(File.Exists(Path.Combine(dir, "Assets/Data/Songs/1.chart")));
+
+        output = Game.Play(dir, portal.Url);
+        Assert.Contains("既にダウンロード済み", output);
         foreach (string file in new[] { "0.chart", "0.mp3", "0.png", "1.chart", "1.mp3", "1.png" })
             Assert.True(File.Exists(Path.Combine(dir, "Assets/Data/Songs", file)), file);
         Assert.Matches("DownloadProgress: shown, \"[0-9.]+%\"", output);
-        Assert.Contains("Songs/0.mp3を読み込み", output);
         Assert.Contains("Songs/1.mp3を読み込み", output);
         Assert.Contains("ストーリー第1章を公開", Save(dir, "erin"));
         Assert.DoesNotContain("\"last_check_date\": null", Save(dir, "erin"));

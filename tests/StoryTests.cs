@@ -19,15 +19,22 @@ public class StoryTests : IClassFixture<Portal>
     }
 
     [Fact]
-    public void MapMovesBetweenChaptersAndParts()
+    public void MapMovesBetweenChaptersAndPartsAndStaysAfterARead()
     {
-        string dir = SignedIn("leo");
+        string dir = SignedIn("leo", "{\"storyUnlocked\": [\"11\", \"21\"]}");
         string chapters = Path.Combine(dir, "Assets/Data/Story/chapter");
-        Directory.CreateDirectory(Path.Combine(chapters, "2/maps"));
-        File.Copy(Path.Combine(chapters, "1/image/1.png"), Path.Combine(chapters, "2/maps/2.png"));
+        foreach (string image in new[] { "maps/2.png", "image/1.png" })
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(chapters, "2", image)));
+            File.Copy(Path.Combine(chapters, "1/image/1.png"), Path.Combine(chapters, "2", image));
+        }
         foreach (string part in new[] { "1", "2", "3" }) File.Copy(Path.Combine(chapters, "1", part), Path.Combine(chapters, "2", part));
         string output = Game.Play(dir, portal.Url, "OnClick story_scene", "key UpArrow", "IncreaseStoryChapter false",
-            "key RightArrow", "key RightArrow", "key RightArrow", "IncreaseStoryPart false").After("> key UpArrow");
+            "key RightArrow", "key RightArrow", "key RightArrow", "IncreaseStoryPart false", "key UpArrow", "key LeftArrow", "key Return",
+            "key DownArrow", "key DownArrow", "key DownArrow", "key DownArrow");
+        Assert.Contains("buttons: shown, alpha 1", output.After("> key DownArrow"));
+        Assert.DoesNotContain("160x90", output.After("> key DownArrow"));
+        output = output.From("> key UpArrow").Split("> key Return")[0];
         Assert.Contains("backGround: shown, fill 1, sprite 320x180\n  uArrow: shown, alpha 0", output.ReplaceLineEndings("\n"));
         output = output.After("> IncreaseStoryChapter false");
         Assert.Contains("backGround: shown, fill 1, sprite 160x90\n  dArrow: shown, alpha 0\n  uArrow: shown, alpha 1", output.ReplaceLineEndings("\n"));
@@ -68,16 +75,19 @@ public class StoryTests : IClassFixture<Portal>
     }
 
     [Fact]
-    public void BackHomeSignedIn()
+    public void BackHomeSignedInAndReadAgain()
     {
-        string output = Game.Play(SignedIn("oli"), portal.Url, "OnClick story_scene", "LoadScene HomeScene").After("> LoadScene HomeScene");
+        string output = Game.Play(SignedIn("oli"), portal.Url, "OnClick story_scene", "OnClick 1", "key DownArrow", "key DownArrow",
+            "key DownArrow", "key DownArrow", "LoadScene HomeScene", "OnClick story_scene", "OnClick 1").After("> LoadScene HomeScene");
         Assert.Contains("== scene loaded: HomeScene", output);
         Assert.Contains("mainUI: shown", output);
         Assert.Contains("新曲はなかった", output);
+        Assert.Contains("text: shown, \"風が吹いていた。", output.After("> OnClick 1"));
+        Assert.DoesNotContain("Exception", output);
     }
 
     [Fact]
-    public void TextBeforeATagIsKeptAndTheTagReadOnce()
+    public void EachEntryIsReadOnceAndAMissingPartEndsTheRead()
     {
         string dir = Game.Folder();
         string chapter = Path.Combine(dir, "Assets/Data/Story/chapter/1");
@@ -86,14 +96,19 @@ public class StoryTests : IClassFixture<Portal>
             Directory.CreateDirectory(Path.Combine(chapter, image));
             File.Copy(Path.Combine(AppContext.BaseDirectory, "Content/story/1", image, "1.png"), Path.Combine(chapter, image, "1.png"));
         }
-        File.WriteAllText(Path.Combine(chapter, "1"), "// test\none\n<say>A</say>two\n<img>1\nthree\n<end>\n");
-        string output = Game.PlayScene(dir, null, "StoryScene", "OnClick 1", "key DownArrow", "key DownArrow", "key DownArrow", "key DownArrow")
-            .ReplaceLineEndings("\n");
+        string output = Game.PlayScene(dir, null, "StoryScene", "OnClick 1");
+        Assert.Contains("bHistory: shown, alpha 0", output.After("> OnClick 1"));
+        Assert.DoesNotContain("Exception", output);
+
+        File.WriteAllText(Path.Combine(chapter, "1"), "// test\none\n<say>A</say>two\n<img>1\nthree\n\nfour\n<end>\n");
+        output = Game.PlayScene(dir, null, "StoryScene", "OnClick 1", "key DownArrow", "key DownArrow", "key DownArrow DownArrow",
+            "key DownArrow", "key DownArrow").ReplaceLineEndings("\n");
         Assert.Contains("> OnClick 1\n", output);
         Assert.Contains("text: shown, \"one\n\"", output.Split("> key DownArrow")[0]);
         Assert.Contains("text: shown, \"two\"", output.Split("> key DownArrow")[1]);
         Assert.Contains("sprite 320x180", output.Split("> key DownArrow")[2]);
         Assert.Contains("text: shown, \"three\n\"", output.Split("> key DownArrow")[3]);
-        Assert.Contains("buttons: shown, alpha 1", output.Split("> key DownArrow")[4]);
+        Assert.Contains("text: shown, \"four\n\"", output.Split("> key DownArrow")[4]);
+        Assert.Contains("buttons: shown, alpha 1", output.Split("> key DownArrow")[5]);
     }
 }

@@ -1,6 +1,6 @@
 // Stands in for the Unity player: it builds a scene of the game (a GameObject holding the scene's
 // controller, and an object for each of its serialized fields), runs its frames, and takes typed
-// commands, one a line: `set FIELD VALUE`, `key KEYCODE`, `METHOD [ARG]`, `show`. After each
+// commands, one a line: `set FIELD VALUE`, `key KEYCODE...`, `METHOD [ARG]`, `show`. After each
 // command it runs the frames until nothing is pending and prints what changed on the screen.
 using System;
 using System.Collections.Generic;
@@ -84,7 +84,12 @@ static class Player
         }
         else if (words[0] == "key")
         {
-            Engine.Press(Enum.Parse<KeyCode>(rest));
+            // Several keys are quick presses, one a frame.
+            foreach (string key in rest.Split(' '))
+            {
+                Engine.Press(Enum.Parse<KeyCode>(key));
+                Engine.Frame();
+            }
         }
         else
         {
