@@ -517,6 +517,7 @@ public class HomeManager : MonoBehaviour
                 }
                 if (!chartFiles.Contains(song.id))
                 {
+                    string[] songFiles = { songsDir + song.id + ".chart", songsDir + song.id + ".mp3", songsDir + song.id + ".png" };
                     using (UnityWebRequest www = UnityWebRequest.Get(song.chart))
                     {
                         www.downloadHandler = new DownloadHandlerFile(Application.dataPath + "/Data/Songs/" + song.id + ".chart");
@@ -531,7 +532,7 @@ public class HomeManager : MonoBehaviour
                             DownloadProgress.text = System.Math.Round(progress / complete * 100, 1, MidpointRounding.AwayFromZero).ToString() + "%";
                             yield return null;
                         }
-                        if (SongDownloadFailed(www, songsDir, song.id))
+                        if (DownloadFailed(www, songFiles))
                             yield break;
                         finished_progress += 1;
                         progress = finished_progress;
@@ -549,7 +550,7 @@ public class HomeManager : MonoBehaviour
                             DownloadProgress.text = System.Math.Round(progress / complete * 100, 1, MidpointRounding.AwayFromZero).ToString() + "%";
                             yield return null;
                         }
-                        if (SongDownloadFailed(www, songsDir, song.id))
+                        if (DownloadFailed(www, songFiles))
                             yield break;
                         finished_progress += 100;
                         progress = finished_progress;
@@ -567,7 +568,7 @@ public class HomeManager : MonoBehaviour
                             DownloadProgress.text = System.Math.Round(progress / complete * 100, 1, MidpointRounding.AwayFromZero).ToString() + "%";
                             yield return null;
                         }
-                        if (SongDownloadFailed(www, songsDir, song.id))
+                        if (DownloadFailed(www, songFiles))
                             yield break;
                         finished_progress += 10;
                         progress = finished_progress;
@@ -660,13 +661,8 @@ public class HomeManager : MonoBehaviour
                         Debug.Log(storyData.id + "をダウンロード中");
                         while (!www.isDone)
                             yield return null;
-                        if (www.result == UnityWebRequest.Result.ConnectionError || www.result == UnityWebRequest.Result.ProtocolError)
-                        {//次回の確認でまた取得する
-                            Debug.Log(www.error);
-                            showDialog(www.error);
-                            File.Delete(zipPath);
+                        if (DownloadFailed(www, zipPath))
                             yield break;
-                        }
                         using (ZipArchive archive = ZipFile.OpenRead(zipPath))
                         {
                             foreach (ZipArchiveEntry entry in archive.Entries)
@@ -704,8 +700,8 @@ public class HomeManager : MonoBehaviour
         SaveDataManager.Save(GameData.player_name);
     }
 
-    //曲のダウンロードに失敗したとき、その曲のファイルを消す（次回の確認でまた取得する）
-    bool SongDownloadFailed(UnityWebRequest www, string songsDir, string id)
+    //ダウンロードに失敗したとき、途中のファイルを消してエラーを表示する（次回の確認でまた取得する）
+    bool DownloadFailed(UnityWebRequest www, params string[] files)
     {
         if (www.result != UnityWebRequest.Result.ConnectionError && www.result != UnityWebRequest.Result.ProtocolError)
         {
@@ -713,9 +709,10 @@ public class HomeManager : MonoBehaviour
         }
         Debug.Log(www.error);
         showDialog(www.error);
-        File.Delete(songsDir + id + ".chart");
-        File.Delete(songsDir + id + ".mp3");
-        File.Delete(songsDir + id + ".png");
+        foreach (string file in files)
+        {
+            File.Delete(file);
+        }
         songDownloadPanel.SetActive(false);
         return true;
     }
