@@ -12,9 +12,9 @@ using UnityEngine.Video;
 
 public class StoryController : MonoBehaviour
 {
-    private int storyPartNum = 0;
+    private int storyDataIndex = 0;
     private static int storyChapterNum = 1;
-    private static int arg = 1;
+    private static int storySectionNum = 1;
     private static string storytxt = "";
     private static string readText = "";
     private bool isStoryReading = false;
@@ -89,9 +89,9 @@ public class StoryController : MonoBehaviour
             }
         }
         Debug.Log(storyList.Count);
-        foreach (string aaaa in storyList)
+        foreach (string storyId in storyList)
         {
-            Debug.Log(aaaa);
+            Debug.Log(storyId);
         }
     }
 
@@ -100,7 +100,7 @@ public class StoryController : MonoBehaviour
     {
         if(isStoryReading && !isMovieWatching)
         {
-            if (Input.GetKeyDown(KeyCode.DownArrow) || storyPartNum == 0)
+            if (Input.GetKeyDown(KeyCode.DownArrow) || storyDataIndex == 0)
             {
                 StoryProceed();
                 return;
@@ -114,7 +114,7 @@ public class StoryController : MonoBehaviour
         readText = "";
         if (Input.GetKeyDown(KeyCode.Return))
         {
-            OnClick(arg.ToString());
+            OnClick(storySectionNum.ToString());
         }
         if (Input.GetKeyDown(KeyCode.UpArrow))
         {
@@ -135,20 +135,20 @@ public class StoryController : MonoBehaviour
     private void StoryProceed()
     {
         movieAlpha.alpha = 0f;
-        if (storyData[storyPartNum].Contains("<img>"))
+        if (storyData[storyDataIndex].Contains("<img>"))
         {
             characterNameA.alpha = 0f;
             a.alpha = 0f;
-            imgID = int.Parse(storyData[storyPartNum].Replace("<img>", ""));
+            imgID = int.Parse(storyData[storyDataIndex].Replace("<img>", ""));
             pngPath = string.Format("{0}/Data/Story/chapter/{1}/image/{2}.png", Application.dataPath, storyChapterNum, imgID);
             backGround.sprite = ReadTexture(pngPath);
-        }else if (storyData[storyPartNum].Contains("<mov>"))
+        }else if (storyData[storyDataIndex].Contains("<mov>"))
         {
             a.alpha = 0f;
             characterNameA.alpha = 0f;
             movieAlpha.alpha = 1f;
             isMovieWatching = true;
-            movID = int.Parse(storyData[storyPartNum].Replace("<mov>", ""));
+            movID = int.Parse(storyData[storyDataIndex].Replace("<mov>", ""));
             videoPlayer.source = VideoSource.Url;
             //動画の読み込みを絶対パスに変更する処理
             videoPlayer.url = string.Format("{0}/Data/Story/chapter/{1}/movie/{2}.mp4", Application.dataPath, storyChapterNum, movID);
@@ -156,11 +156,11 @@ public class StoryController : MonoBehaviour
             //動画が終わったかどうか
             videoPlayer.loopPointReached -= FinishPlayingVideo;
             videoPlayer.loopPointReached += FinishPlayingVideo;
-        }else if (storyData[storyPartNum].Contains("<branch>"))
+        }else if (storyData[storyDataIndex].Contains("<branch>"))
         {
-        }else if (storyData[storyPartNum].Contains("<boss>"))
+        }else if (storyData[storyDataIndex].Contains("<boss>"))
         {
-            songId = storyData[storyPartNum].Replace("<boss>", "");
+            songId = storyData[storyDataIndex].Replace("<boss>", "");
             foreach (var c in GameData.charts)
             {
                 if (c.songID == songId) {
@@ -170,11 +170,11 @@ public class StoryController : MonoBehaviour
             }
             GameData.difficulty = "HARD";
             SceneManager.LoadScene("GameScene3D");
-        }else if (storyData[storyPartNum].Contains("<say>"))
+        }else if (storyData[storyDataIndex].Contains("<say>"))
         {
             characterNameA.alpha = 0.9f;
             var pattern = "<say>([^<]+)</say>([^<]+)";
-            foreach (Match match in Regex.Matches(storyData[storyPartNum], pattern))
+            foreach (Match match in Regex.Matches(storyData[storyDataIndex], pattern))
             {
                 var characterStr = match.Groups[1].Value;
                 var textStr = match.Groups[2].Value;
@@ -182,7 +182,7 @@ public class StoryController : MonoBehaviour
                 StartCoroutine(CreateScript(textStr));
                 readText += textStr;
             }
-        } else if(storyData[storyPartNum].Contains("<end>"))
+        } else if(storyData[storyDataIndex].Contains("<end>"))
         {
             readText = "";
             characterNameA.alpha = 0f;
@@ -194,7 +194,7 @@ public class StoryController : MonoBehaviour
             bHistory.alpha = 0f;
             pngPath = string.Format("{0}/Data/Story/chapter/{1}/maps/{2}.png", Application.dataPath, storyChapterNum, storyChapterNum);
             backGround.sprite = ReadTexture(pngPath);
-        } else if(storyData[storyPartNum] == "")
+        } else if(storyData[storyDataIndex] == "")
         {
             characterNameA.alpha = 0f;
             characterName.text = "";
@@ -203,12 +203,12 @@ public class StoryController : MonoBehaviour
         {
             //StoryProceed中にStoryProceedが呼ばれた場合
             if (!isTextReading) {
-                readText += storyData[storyPartNum];
+                readText += storyData[storyDataIndex];
                 characterName.text = "";
                 a.alpha = 0.9f;
 
-                StartCoroutine(CreateScript(storyData[storyPartNum]));
-                Debug.Log(storyData[storyPartNum]);
+                StartCoroutine(CreateScript(storyData[storyDataIndex]));
+                Debug.Log(storyData[storyDataIndex]);
             }
             else
             {
@@ -217,7 +217,7 @@ public class StoryController : MonoBehaviour
             }
         }
 
-        storyPartNum++;
+        storyDataIndex++;
     }
     public void LoadScene(string scene)
     {
@@ -233,19 +233,19 @@ public class StoryController : MonoBehaviour
     {
         if (increase)
         {
-            if (arg < 3)
+            if (storySectionNum < 3)
             {
-                arg++;
+                storySectionNum++;
             }
         }
         else
         {
-            if (arg > 1)
+            if (storySectionNum > 1)
             {
-                arg--;
+                storySectionNum--;
             }
         }
-        tPart.text = arg.ToString();
+        tPart.text = storySectionNum.ToString();
     }
     public void IncreaseStoryChapter(bool increase)
     {
@@ -327,45 +327,45 @@ public class StoryController : MonoBehaviour
             {
                 while (streamReader.EndOfStream == false)
                 {
-                    string sr = streamReader.ReadLine();
-                    Debug.Log(sr);
-                    if (sr.Contains("//"))
+                    string line = streamReader.ReadLine();
+                    Debug.Log(line);
+                    if (line.Contains("//"))
                     {
                         continue;
                     }
                     else
                     {
-                        if (sr.Contains("<") && storytxt != "")
+                        if (line.Contains("<") && storytxt != "")
                         {
                             storyData.Add(storytxt);
                             storytxt = "";
                         }
-                        if (sr.Contains("<end>"))
+                        if (line.Contains("<end>"))
                         {
-                            storyData.Add(sr);
+                            storyData.Add(line);
                             break;
                         }
-                        else if (sr.Contains("<img>"))
+                        else if (line.Contains("<img>"))
                         {
-                            storyData.Add(sr);
+                            storyData.Add(line);
                         }
-                        else if (sr.Contains("<mov>"))
+                        else if (line.Contains("<mov>"))
                         {
-                            storyData.Add(sr);
+                            storyData.Add(line);
                         }
-                        else if (sr.Contains("<branch>"))
+                        else if (line.Contains("<branch>"))
                         {
-                            storyData.Add(sr);
+                            storyData.Add(line);
                         }
-                        else if (sr.Contains("<boss>"))
+                        else if (line.Contains("<boss>"))
                         {
-                            storyData.Add(sr);
+                            storyData.Add(line);
                         }
-                        else if (sr.Contains("<say>"))
+                        else if (line.Contains("<say>"))
                         {
-                            storyData.Add(sr);
+                            storyData.Add(line);
                         }
-                        else if (string.IsNullOrWhiteSpace(sr))
+                        else if (string.IsNullOrWhiteSpace(line))
                         {
                             Debug.Log("hogehoge");
                             storyData.Add(storytxt);
@@ -373,8 +373,8 @@ public class StoryController : MonoBehaviour
                         }
                         else
                         {
-                            sr += "\n";
-                            storytxt += sr;
+                            line += "\n";
+                            storytxt += line;
                         }
                     } 
                 }
@@ -430,7 +430,7 @@ public class StoryController : MonoBehaviour
         isTextReading = true;
         string output = "";
         //xの値を1文字ずつoutputに代入して、outputをUIに映す
-        foreach (char i in x)
+        foreach (char letter in x)
         {
             if (!isTextReading)
             {
@@ -440,9 +440,9 @@ public class StoryController : MonoBehaviour
             }
             else
             {
-                output += i;
+                output += letter;
                 text.text = output;
-                if ("" != i + "")
+                if ("" != letter + "")
                 {
                     yield return new WaitForSeconds(0.05f);
                 }
