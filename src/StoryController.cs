@@ -78,11 +78,9 @@ public class StoryController : MonoBehaviour
         {
             Debug.Log(dir);
             //ディレクトリが見つかったら、さらにそのサブディレクトリを検索します。
-            string baseDirectory = dir;
-
-            Debug.Log(Directory.GetFiles(baseDirectory).Length);
+            Debug.Log(Directory.GetFiles(dir).Length);
             //GetFiles()でサブディレクトリ内のすべてのファイルを取得します。
-            foreach (string fileName in Directory.GetFiles(baseDirectory).Order(System.StringComparer.Ordinal))
+            foreach (string fileName in Directory.GetFiles(dir).Order(System.StringComparer.Ordinal))
             {
                 string relativePath = Path.GetRelativePath(dir, fileName);
                 storyList.Add(Path.GetFileName(dir)+relativePath);
