@@ -352,7 +352,7 @@ public class HomeManager : MonoBehaviour
         //サインインしていない時
         if (GameData.player_name == "")
         {
-            online = Application.internetReachability == NetworkReachability.NotReachable ? false : true;
+            online = Application.internetReachability != NetworkReachability.NotReachable;
             SaveDataManager.LoadPlayers();
             string last_login = SaveDataManager.playerData.last_login;
             if (online == true)
@@ -1029,9 +1029,7 @@ public class HomeManager : MonoBehaviour
     IEnumerator GetBGM(string mp3)
     {
         int loadCount = 0;
-        var path = mp3;
-        string output = "file:///" + path;
-        using (UnityWebRequest www = UnityWebRequestMultimedia.GetAudioClip(output, AudioType.MPEG))
+        using (UnityWebRequest www = UnityWebRequestMultimedia.GetAudioClip("file:///" + mp3, AudioType.MPEG))
         {
             yield return www.SendWebRequest();
             if (www.result == UnityWebRequest.Result.ConnectionError)
@@ -1041,11 +1039,10 @@ public class HomeManager : MonoBehaviour
             }
             else
             {
-                AudioClip clip;
                 float progress = (float)++loadCount / mp3.Length;
-                clip = DownloadHandlerAudioClip.GetContent(www);
+                AudioClip clip = DownloadHandlerAudioClip.GetContent(www);
                 GameData.audioClips.Add(Path.GetFileNameWithoutExtension(mp3), clip);
-                Debug.Log((progress * 100).ToString() + "%" + "_" + path + "を読み込み");
+                Debug.Log((progress * 100).ToString() + "%_" + mp3 + "を読み込み");
             }
         }
     }
